@@ -134,7 +134,7 @@ internal sealed class ClientPane : Panel
             // Without Refresh, MainWindowHandle keeps returning the value it cached on the first
             // read.
             _process.Refresh();
-            if (_process.MainWindowHandle != 0)
+            if (_process.MainWindowHandle != IntPtr.Zero)
             {
                 _clientWindow = _process.MainWindowHandle;
                 PlaceNativeWindow();
@@ -181,7 +181,7 @@ internal sealed class ClientPane : Panel
             return;
         }
         nint style = NativeMethods.GetWindowLongPtr(_clientWindow, GwlStyle);
-        long styleValue = style.ToInt64();
+        long styleValue = (long)style;
         styleValue &= ~WsCaption;
         styleValue &= ~WsThickFrame;
         styleValue &= ~WsMinimizeBox;
@@ -189,13 +189,13 @@ internal sealed class ClientPane : Panel
         styleValue &= ~WsSysMenu;
         styleValue &= ~WsChild;
         styleValue |= WsPopup | WsVisible;
-        NativeMethods.SetWindowLongPtr(_clientWindow, GwlStyle, new nint(styleValue));
+        NativeMethods.SetWindowLongPtr(_clientWindow, GwlStyle, (nint)styleValue);
 
         nint exStyle = NativeMethods.GetWindowLongPtr(_clientWindow, GwlExStyle);
-        long extendedStyle = exStyle.ToInt64();
+        long extendedStyle = (long)exStyle;
         extendedStyle &= ~WsExAppWindow;
         extendedStyle |= WsExToolWindow;
-        NativeMethods.SetWindowLongPtr(_clientWindow, GwlExStyle, new nint(extendedStyle));
+        NativeMethods.SetWindowLongPtr(_clientWindow, GwlExStyle, (nint)extendedStyle);
 
         Form? parentForm = FindForm();
         if (parentForm is not null)

@@ -1,0 +1,3 @@
+namespace GalnoZa.Multiclient;
+
+internal sealed record LoginResult(string SessionKey, IReadOnlyList<CharacterInfo> Characters);
