@@ -10,6 +10,23 @@ public class MainFormTests
     internal static IEnumerable<Control> All(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
 
+    internal static Button Button(Control parent, string text) => All(parent).OfType<Button>().Single(button => button.Text == text);
+
+    /// <summary>
+    /// Runs the form's posted work until the condition yields a value, for up to ten seconds.
+    /// </summary>
+    internal static T WaitFor<T>(Func<T?> condition)
+    {
+        for (var tries = 0; tries < 1000; tries++)
+        {
+            Application.DoEvents();
+            if (condition() is { } value && !Equals(value, false))
+                return value;
+            Thread.Sleep(10);
+        }
+        throw new TimeoutException();
+    }
+
     [Fact]
     public void OpensOnTheLoginScreen()
     {
@@ -18,5 +35,31 @@ public class MainFormTests
         Assert.Equal(2, All(form).OfType<TextBox>().Count());
         Assert.Single(All(form).OfType<TextBox>(), box => box.UseSystemPasswordChar);
         Assert.Contains(All(form).OfType<Button>(), button => button.Text == "LOG IN AND CHOOSE CHARACTERS");
+    }
+
+    [Fact]
+    public void ChoosesUpToFourCharactersAndGoesBack()
+    {
+        using var server = new FakeLoginServer(LoginServiceTests.Reply);
+        using var form = new MainForm();
+        form.Show();
+        var fields = All(form).OfType<TextBox>().ToList();
+        fields[0].Text = "demo";
+        fields[1].Text = "secret";
+
+        Button(form, "LOG IN AND CHOOSE CHARACTERS").PerformClick();
+        var list = WaitFor(() => All(form).OfType<CheckedListBox>().SingleOrDefault());
+
+        Assert.Equal("Amy  •  Level 20 Druid  •  Borvik", list.Items[0].ToString());
+        for (var index = 0; index < 5; index++)
+        {
+            list.SetItemChecked(index, true);
+            WaitFor(() => All(form).OfType<Label>().Any(label => label.Text == $"{Math.Min(4, index + 1)} of 4 selected"));
+        }
+        Assert.Equal(4, list.CheckedItems.Count);
+        Assert.False(list.GetItemChecked(4));
+
+        Button(form, "BACK").PerformClick();
+        Assert.Equal(2, All(form).OfType<TextBox>().Count());
     }
 }

@@ -9,7 +9,7 @@ namespace GalnoZa.Multiclient;
 /// </summary>
 internal sealed class LoginService
 {
-    private static readonly Uri Endpoint = new("https://game-server.example/login");
+    private static Uri Endpoint => new(Environment.GetEnvironmentVariable("MULTICLIENT_LOGIN_URL") ?? "https://game-server.example/login");
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     public async Task<LoginResult> LoginAsync(string account, string password, CancellationToken cancellationToken)
