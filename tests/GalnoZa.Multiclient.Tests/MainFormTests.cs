@@ -1,4 +1,5 @@
-using GalnoZa.Multiclient;
+using System.Collections.Concurrent;
+using System.Runtime.ExceptionServices;
 
 // Windows Forms under Mono is not safe across threads, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -9,6 +10,42 @@ public class MainFormTests
 {
     internal static IEnumerable<Control> All(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+
+    /// <summary>
+    /// Runs a test on the one thread that makes every control, as in the launcher: Windows Forms
+    /// under Mono delivers work posted through its synchronization context to the thread that
+    /// first used it.
+    /// </summary>
+    internal static void OnUiThread(Action test)
+    {
+        ExceptionDispatchInfo? error = null;
+        using var done = new ManualResetEventSlim();
+        UiThread.Work.Add(() =>
+        {
+            try { test(); }
+            catch (Exception exception) { error = ExceptionDispatchInfo.Capture(exception); }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        error?.Throw();
+    }
+
+    private static class UiThread
+    {
+        public static readonly BlockingCollection<Action> Work = new();
+
+        static UiThread()
+        {
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (var work in Work.GetConsumingEnumerable())
+                    work();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+    }
 
     internal static Button Button(Control parent, string text) => All(parent).OfType<Button>().Single(button => button.Text == text);
 
@@ -28,17 +65,17 @@ public class MainFormTests
     }
 
     [Fact]
-    public void OpensOnTheLoginScreen()
+    public void OpensOnTheLoginScreen() => OnUiThread(() =>
     {
         using var form = new MainForm();
 
         Assert.Equal(2, All(form).OfType<TextBox>().Count());
         Assert.Single(All(form).OfType<TextBox>(), box => box.UseSystemPasswordChar);
         Assert.Contains(All(form).OfType<Button>(), button => button.Text == "LOG IN AND CHOOSE CHARACTERS");
-    }
+    });
 
     [Fact]
-    public void ChoosesUpToFourCharactersAndGoesBack()
+    public void ChoosesUpToFourCharactersAndGoesBack() => OnUiThread(() =>
     {
         using var server = new FakeLoginServer(LoginServiceTests.Reply);
         using var form = new MainForm();
@@ -61,5 +98,5 @@ public class MainFormTests
 
         Button(form, "BACK").PerformClick();
         Assert.Equal(2, All(form).OfType<TextBox>().Count());
-    }
+    });
 }
