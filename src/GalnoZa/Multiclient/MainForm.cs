@@ -294,7 +294,9 @@ internal sealed class MainForm : Form
         if (_maximizedPane == pane)
         {
             // Each pane goes back to the cell given by its index in _panes, the same mapping used
-            // when the grid was built.
+            // when the grid was built. The grid is laid out once, after every pane has its cell:
+            // between the calls, the expanded pane can sit in its old cell still spanning 2 × 2.
+            grid.SuspendLayout();
             for (var index = 0; index < _panes.Count; index++)
             {
                 var current = _panes[index];
@@ -305,6 +307,7 @@ internal sealed class MainForm : Form
                 current.Visible = true;
                 current.SetMaximizedVisual(false);
             }
+            grid.ResumeLayout();
             _maximizedPane = null;
             _status.Text = "2 × 2 view";
             // Posted so it runs after this handler returns, once the grid changes above have taken
@@ -321,11 +324,13 @@ internal sealed class MainForm : Form
             current.Visible = current == pane;
             current.SetMaximizedVisual(current == pane);
         }
+        // Brought to the front first: a grid that places its controls in z-order, hidden ones too,
+        // then gives the expanded pane its cells before the hidden pane left at 0,0.
+        pane.BringToFront();
         grid.SetColumn(pane, 0);
         grid.SetRow(pane, 0);
         grid.SetColumnSpan(pane, 2);
         grid.SetRowSpan(pane, 2);
-        pane.BringToFront();
         _status.Text = $"{pane.Character.Name} expanded • press ▦ to return";
         // Visibility, placement and focus run after this handler returns, in that order.
         BeginInvoke(new Action(() =>
