@@ -53,12 +53,7 @@ public sealed class DashboardTests : IDisposable
         Process.Start("chmod", $"+x \"{_client}\"")!.WaitForExit();
         _timer.Start();
         var form = new MainForm();
-        form.Show();
-        var fields = All(form).OfType<TextBox>().ToList();
-        fields[0].Text = "demo";
-        fields[1].Text = "secret";
-        Button(form, "LOG IN AND CHOOSE CHARACTERS").PerformClick();
-        var list = WaitFor(() => All(form).OfType<CheckedListBox>().SingleOrDefault());
+        var list = LogIn(form);
         for (var index = 0; index < count; index++)
             list.SetItemChecked(index, true);
         Button(form, "OPEN CHARACTERS IN 2 × 2").PerformClick();

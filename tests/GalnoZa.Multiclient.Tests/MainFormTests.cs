@@ -64,6 +64,19 @@ public class MainFormTests
         throw new TimeoutException();
     }
 
+    /// <summary>
+    /// Shows the form, logs in and returns the character list.
+    /// </summary>
+    internal static CheckedListBox LogIn(MainForm form)
+    {
+        form.Show();
+        var fields = All(form).OfType<TextBox>().ToList();
+        fields[0].Text = "demo";
+        fields[1].Text = "secret";
+        Button(form, "LOG IN AND CHOOSE CHARACTERS").PerformClick();
+        return WaitFor(() => All(form).OfType<CheckedListBox>().SingleOrDefault());
+    }
+
     [Fact]
     public void OpensOnTheLoginScreen() => OnUiThread(() =>
     {
@@ -79,13 +92,8 @@ public class MainFormTests
     {
         using var server = new FakeLoginServer(LoginServiceTests.Reply);
         using var form = new MainForm();
-        form.Show();
-        var fields = All(form).OfType<TextBox>().ToList();
-        fields[0].Text = "demo";
-        fields[1].Text = "secret";
 
-        Button(form, "LOG IN AND CHOOSE CHARACTERS").PerformClick();
-        var list = WaitFor(() => All(form).OfType<CheckedListBox>().SingleOrDefault());
+        var list = LogIn(form);
 
         Assert.Equal("Amy  •  Level 20 Druid  •  Borvik", list.Items[0].ToString());
         for (var index = 0; index < 5; index++)
