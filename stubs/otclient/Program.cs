@@ -13,11 +13,12 @@ internal static class Program
         string directory = args.First(arg => arg.StartsWith(prefix, StringComparison.Ordinal)).Substring(prefix.Length);
         using JsonDocument session = JsonDocument.Parse(File.ReadAllText(Path.Combine(directory, "multiclient-session.json")));
         JsonElement root = session.RootElement;
+        string? character = root.GetProperty("characterName").GetString();
 
         Application.EnableVisualStyles();
         Application.Run(new Form
         {
-            Text = root.GetProperty("characterName").GetString(),
+            Text = character,
             Size = new System.Drawing.Size(480, 320),
             Controls =
             {
@@ -25,7 +26,7 @@ internal static class Program
                 {
                     Dock = DockStyle.Fill,
                     TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
-                    Text = $"{root.GetProperty("characterName").GetString()}\n"
+                    Text = $"{character}\n"
                         + $"World: {root.GetProperty("worldName").GetString()}\n"
                         + $"Host: {root.GetProperty("worldHost").GetString()}:{root.GetProperty("worldPort").GetInt32()}\n"
                         + $"Slot: {root.GetProperty("slot").GetInt32()}\n"

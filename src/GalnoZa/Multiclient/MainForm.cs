@@ -324,8 +324,8 @@ internal sealed class MainForm : Form
             current.Visible = current == pane;
             current.SetMaximizedVisual(current == pane);
         }
-        // Brought to the front first: a grid that places its controls in z-order, hidden ones too,
-        // then gives the expanded pane its cells before the hidden pane left at 0,0.
+        // Brought to the front before it moves: a grid that places its controls in z-order, hidden
+        // ones too (Mono's does), then gives this pane its cells before the hidden pane at 0,0.
         pane.BringToFront();
         grid.SetColumn(pane, 0);
         grid.SetRow(pane, 0);
