@@ -5,7 +5,7 @@ public class LoginServiceTests
     internal const string Reply = """
         {"session":{"sessionkey":"KEY1"},"playdata":{
           "worlds":[{"id":1,"name":"Aurelia","externaladdress":"10.0.0.9","externaladdressprotected":"127.0.0.1","externalport":7000,"externalportprotected":7172},
-                    {"id":"2","name":"Borvik","externaladdress":"127.0.0.2","externalport":"7173"}],
+                    {"id":"2","name":"Borvik","externaladdressprotected":null,"externaladdress":"127.0.0.2","externalport":"7173"}],
           "characters":[{"worldid":"1","name":"zed","level":8,"vocation":"Knight"},
                         {"worldid":2,"name":"Amy","level":20,"vocation":"Druid"},
                         {"worldid":99,"name":"Bob","level":5,"vocation":"Sorcerer"},
@@ -27,7 +27,7 @@ public class LoginServiceTests
         // Sorted by name, case-insensitively; the nameless one is dropped.
         Assert.Equal(["Amy", "Bob", "Cid", "Dee", "zed"], result.Characters.Select(character => character.Name));
         // A string id finds a numeric world and a numeric id a string one; protected address and
-        // port win over the plain ones.
+        // port win over the plain ones, unless null.
         Assert.Equal(new WorldInfo("1", "Aurelia", "127.0.0.1", 7172), result.Characters[4].World);
         Assert.Equal(new WorldInfo("2", "Borvik", "127.0.0.2", 7173), result.Characters[0].World);
         // An unknown world falls back to the first one.

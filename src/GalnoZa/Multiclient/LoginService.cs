@@ -133,11 +133,12 @@ internal sealed class LoginService
     }
 
     /// <summary>
-    /// Non-string values return their raw JSON text, so a numeric id 5 reads as "5".
+    /// Non-string values return their raw JSON text, so a numeric id 5 reads as "5". A JSON null
+    /// reads as missing.
     /// </summary>
     private static string? ReadString(JsonElement element, string name)
     {
-        return TryProperty(element, name, out JsonElement value)
+        return TryProperty(element, name, out JsonElement value) && value.ValueKind != JsonValueKind.Null
             ? value.ValueKind == JsonValueKind.String ? value.GetString() : value.ToString()
             : null;
     }
