@@ -344,7 +344,11 @@ internal sealed class MainForm : Form
 
     private void ClearContent()
     {
+        var removed = _content.Controls.Cast<Control>().ToList();
         _content.Controls.Clear();
+        // Removed controls keep their window handles until disposed.
+        foreach (var control in removed)
+            control.Dispose();
         // Only the maximised state is reset here; _panes and their clients stay until
         // StopAllClients empties the list.
         _maximizedPane = null;
