@@ -1,6 +1,3 @@
-using System.Drawing;
-using System.Runtime.InteropServices;
-
 namespace GalnoZa.Multiclient;
 
 /// <summary>
