@@ -126,7 +126,7 @@ internal sealed class ClientPane : Panel
         _process.EnableRaisingEvents = true;
         // Exited is raised on a thread-pool thread, so the UI update is marshalled back to the
         // pane's thread.
-        _process.Exited += (_, _) => BeginInvoke(new Action(() => ShowStoppedState()));
+        _process.Exited += (_, _) => BeginInvoke(new Action(ShowStoppedState));
 
         DateTime deadline = DateTime.UtcNow.AddSeconds(45);
         while (DateTime.UtcNow < deadline && !cancellationToken.IsCancellationRequested && !_process.HasExited)
@@ -180,8 +180,7 @@ internal sealed class ClientPane : Panel
         {
             return;
         }
-        nint style = NativeMethods.GetWindowLongPtr(_clientWindow, GwlStyle);
-        long styleValue = (long)style;
+        long styleValue = NativeMethods.GetWindowLongPtr(_clientWindow, GwlStyle);
         styleValue &= ~WsCaption;
         styleValue &= ~WsThickFrame;
         styleValue &= ~WsMinimizeBox;
@@ -191,8 +190,7 @@ internal sealed class ClientPane : Panel
         styleValue |= WsPopup | WsVisible;
         NativeMethods.SetWindowLongPtr(_clientWindow, GwlStyle, (nint)styleValue);
 
-        nint exStyle = NativeMethods.GetWindowLongPtr(_clientWindow, GwlExStyle);
-        long extendedStyle = (long)exStyle;
+        long extendedStyle = NativeMethods.GetWindowLongPtr(_clientWindow, GwlExStyle);
         extendedStyle &= ~WsExAppWindow;
         extendedStyle |= WsExToolWindow;
         NativeMethods.SetWindowLongPtr(_clientWindow, GwlExStyle, (nint)extendedStyle);
